@@ -1,0 +1,78 @@
+using System;
+using System.IO;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RTD2188_UPDATER.Tests
+{
+    /// <summary>
+    /// Points the dock stand-in at a new folder and makes images and flash contents for the tests.
+    /// </summary>
+    static class Dock
+    {
+        public const int FlashSize = 512 * 1024;
+        public static string Dir;
+
+        public static void Attach(int docks = 1)
+        {
+            Dir = Path.Combine(Path.GetTempPath(), "rtd2188-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Dir);
+            Environment.SetEnvironmentVariable("CP2112_STUB_DIR", Dir);
+            Environment.SetEnvironmentVariable("CP2112_STUB_DOCKS", docks.ToString());
+        }
+
+        /// <summary>
+        /// An image of the given size with varied data, the tag at 0x7000 and the version at 0x7005.
+        /// </summary>
+        public static byte[] Image(int size, int version, bool tagged = true)
+        {
+            var image = new byte[size];
+            new Random(size + version).NextBytes(image);
+            image[0x7000] = (byte)(tagged ? 0x55 : 0x00);
+            image[0x7001] = (byte)(tagged ? 0xAA : 0x00);
+            image[0x7005] = (byte)(version >> 8);
+            image[0x7006] = (byte)version;
+            return image;
+        }
+
+        public static string Save(string name, byte[] data)
+        {
+            string path = Path.Combine(Dir, name);
+            File.WriteAllBytes(path, data);
+            return path;
+        }
+
+        public static byte[] Padded(byte[] image)
+        {
+            var flash = new byte[FlashSize];
+            for (int i = 0; i < FlashSize; i++)
+                flash[i] = i < image.Length ? image[i] : (byte)0xFF;
+            return flash;
+        }
+
+        public static byte[] Flash(int chip)
+        {
+            return File.ReadAllBytes(Path.Combine(Dir, "rtd2188-" + chip + ".bin"));
+        }
+
+        /// <summary>
+        /// Runs the command line as Program.Main does and returns its exit code and what it printed.
+        /// </summary>
+        public static int Cli(out string output, params string[] args)
+        {
+            var writer = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(writer);
+            try
+            {
+                return new RTD2188_CLI().Rtd2188CliUpdate(args);
+            }
+            finally
+            {
+                Console.SetOut(console);
+                output = writer.ToString();
+            }
+        }
+    }
+}
