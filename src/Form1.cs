@@ -1315,7 +1315,7 @@ namespace RTD2188_UPDATER
                         byte[] arrBuf_read = imageByteRead.ReadBytes((int)imageFsRead.Length);
 
                         bool badTag = false;
-                        if (arrBuf_read.Length < tagOffset + 7 || (arrBuf_read[tagOffset] != 0x55 && arrBuf_read[tagOffset + 1] != 0xAA))
+                        if (arrBuf_read.Length < tagOffset + 7 || (arrBuf_read[tagOffset] != 0x55 || arrBuf_read[tagOffset + 1] != 0xAA))
                         {
                             System.Console.WriteLine("<ERR> Wrong TAG.");
                             badTag = true;
@@ -1378,7 +1378,7 @@ namespace RTD2188_UPDATER
                         byte[] arrBuf_read = imageByteRead.ReadBytes((int)imageFsRead.Length);
 
                         bool badTag = false;
-                        if (arrBuf_read.Length < addressOfTag + 7 || (arrBuf_read[addressOfTag] != 0x55 && arrBuf_read[addressOfTag + 1] != 0xAA))
+                        if (arrBuf_read.Length < addressOfTag + 7 || (arrBuf_read[addressOfTag] != 0x55 || arrBuf_read[addressOfTag + 1] != 0xAA))
                         {
                             System.Console.WriteLine("<ERR> Wrong Tag.");
                             badTag = true;

@@ -25,8 +25,8 @@ namespace RTD2188_UPDATER
                     {
                         // The next argument counts as the value only if it exists and does not
                         // start with '-'. Otherwise the option is reported as found with an empty
-                        // value. An empty next argument would throw here.
-                        if ((args.Length > (ii + 1)) && args[ii + 1][0] != '-')
+                        // value. An empty next argument is taken as that empty value.
+                        if ((args.Length > (ii + 1)) && !args[ii + 1].StartsWith("-"))
                         {
                             parameter = args[ii + 1];
                         }
@@ -68,11 +68,11 @@ namespace RTD2188_UPDATER
         bool RTD2188_ValidateImage(string image)
         {
             // The tag and version are read at fixed offsets from 0x7000. A file shorter than
-            // 0x7007 bytes throws IndexOutOfRangeException instead of returning false.
+            // 0x7007 bytes has a wrong tag.
             const int OFFSET = 0x7000;
             FileStream infilestream = File.Open(image, FileMode.Open, FileAccess.Read, FileShare.Read);
             byte[] img = new BinaryReader(infilestream).ReadBytes((int)(infilestream.Length));
-            if (img[OFFSET] != 0x55 || img[OFFSET + 1] != 0xAA)
+            if (img.Length < OFFSET + 7 || img[OFFSET] != 0x55 || img[OFFSET + 1] != 0xAA)
             {
                 System.Console.WriteLine("<ERR> Wrong TAG.");
                 return false;

@@ -45,7 +45,9 @@ namespace RTD2188_UPDATER.Tests
         [Theory]
         [InlineData(1, 1, "-x")]
         [InlineData(1, 2, "-f1", "missing.bin")]
+        [InlineData(1, 2, "-f1", "")]
         [InlineData(1, 3, "-f1", "untagged.bin")]
+        [InlineData(1, 3, "-f1", "short.bin")]
         [InlineData(1, 4, "-f2", "untagged.bin")]
         [InlineData(0, 6, "-v")]
         [InlineData(2, 7, "-v")]
@@ -53,6 +55,7 @@ namespace RTD2188_UPDATER.Tests
         {
             Dock.Attach(docks);
             Dock.Save("untagged.bin", Dock.Image(0x10000, 0x1234, tagged: false));
+            Dock.Save("short.bin", new byte[100]);
             for (int i = 1; i < args.Length; i++)
                 if (args[i] != "")
                     args[i] = Path.Combine(Dock.Dir, args[i]);
