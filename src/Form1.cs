@@ -819,12 +819,9 @@ namespace RTD2188_UPDATER
             UInt32 its = 0;
             UInt32 end = start + numBytesToWrite;
             
-            // The page count rounds up. A count of 0x1FF gives 1 full page with a remainder of
-            // 0xFF, so 2 pages.
-            UInt16 progress = (UInt16)(numBytesToWrite / 256);
-            UInt16 prog_mod = (UInt16)(numBytesToWrite % 256);
-            if (prog_mod != 0)
-                progress++;
+            // The count is the last offset, so the page that holds it is counted too. A count
+            // of 0x1FF gives 2 pages, and 0x100 gives 2 as well.
+            UInt16 progress = (UInt16)(numBytesToWrite / 256 + 1);
 
             UInt16 prog;
 
@@ -1214,8 +1211,8 @@ namespace RTD2188_UPDATER
         /// <summary>
         /// Splits the image into 64 KiB parts at 0x00000, 0x10000 and so on. Each part is
         /// pre-filled with 0xFF, so bytes past the file's end read as 0xFF. A part that fills all
-        /// 65536 bytes gets PartEndAddress set to its last byte that is not 0xFF, and crc set to
-        /// CRC8 over bytes 0..e. A shorter last part keeps the values it was created with.
+        /// 65536 bytes, and the last part where the file ends, gets PartEndAddress set to its last
+        /// byte that is not 0xFF (0 when there is none), and crc set to CRC8 over bytes 0..e.
         /// </summary>
         List<FILEPARTINFO> LoadImageFile(string image)
         {
@@ -1252,12 +1249,12 @@ namespace RTD2188_UPDATER
             {
                 fwParts[fwParts.Count - 1].PartData[offset] = arrBuf[i];
                 offset++;
-                if (offset == 65536) //End file.16*4096
+                if (offset == 65536 || i == fileLen - 1) //End file.16*4096
                 {
                     // Scans down from the top of the part for the last byte that is not 0xFF. e is
-                    // that offset within the part.
+                    // that offset within the part, and stops at 0.
                     UInt32 e = 65535;
-                    for (; e >= 0; e--)
+                    for (; e > 0; e--)
                     {
                         if (fwParts[fwParts.Count - 1].PartData[e] != 0xff)
                         {

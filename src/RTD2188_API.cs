@@ -661,13 +661,12 @@ namespace RTD2188_UPDATER
             byte calc_crc;
             UInt32 dataCnt = 0;
             UInt32 end = start + numBytesToWrite;
-            // Data goes out in 256-byte pages, with a partial last page counted as a full step.
-            // For example, 0x1233 bytes gives 18 whole pages plus a remainder, so stepCnt is 19.
-            UInt16 stepCnt = (UInt16)(numBytesToWrite / 256);
-            UInt16 remainder = (UInt16)(numBytesToWrite % 256);
+            // Data goes out in 256-byte pages. numBytesToWrite is the last offset, so the page
+            // that holds it is counted too. For example, 0x1233 gives 19 pages and 0x7100 gives
+            // 0x72.
+            UInt16 stepCnt = (UInt16)(numBytesToWrite / 256 + 1);
             UInt16 cycle, data_sent;
             byte[] write_buf = new byte[61];
-            if (remainder != 0) { stepCnt++;}
             CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0x6D, 0x02 }, 2);
             // Register 0x71 holds the count minus one, so 0xFF selects a full 256-byte page for
             // every cycle.
@@ -913,14 +912,15 @@ namespace RTD2188_UPDATER
             {
                 FileListBuf[FileListBuf.Count - 1].PartData[BinCnt] = BinBuf[fileCnt];
                 BinCnt++;
-                // A part is closed only when it fills completely. The last, partial part keeps
-                // PartEndAddress 0 and crc 0 from its initialisation.
-                if (BinCnt == 0x10000)
+                // A part is closed when it fills completely or when the file ends, so a last,
+                // partial part gets its PartEndAddress and crc too.
+                if (BinCnt == 0x10000 || fileCnt == (fileImageTotalSize - 1))
                 {
                     UInt32 endAddr;
                     // Scans back from the top of the part to the last byte that is not 0xFF, so
-                    // trailing erased space is neither written nor included in the CRC.
-                    for (endAddr = 0xFFFF; ;endAddr--)
+                    // trailing erased space is neither written nor included in the CRC. A part
+                    // that is all 0xFF stops at 0.
+                    for (endAddr = 0xFFFF; endAddr > 0; endAddr--)
                     {
                         if (FileListBuf[FileListBuf.Count - 1].PartData[endAddr] != 0xFF)
                             break;

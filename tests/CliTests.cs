@@ -63,5 +63,13 @@ namespace RTD2188_UPDATER.Tests
             Assert.Equal(expected, Dock.Cli(out string output, args));
             Assert.Equal(expected < 6, output.Contains("Options usaage:"));
         }
+    
+        [Theory]
+        [MemberData(nameof(Images.OtherSizes), MemberType = typeof(Images))]
+        public void ImagesOfOtherSizesFlash(byte[] image)
+        {
+            Assert.Equal(0, Dock.Cli(out string output, "-f1", Dock.Save("fw1.bin", image)));
+            Assert.Equal(Dock.Padded(image), Dock.Flash(1));
+        }
     }
 }

@@ -75,4 +75,23 @@ namespace RTD2188_UPDATER.Tests
             }
         }
     }
+
+    public static class Images
+    {
+        /// <summary>
+        /// Images that are not whole 64 KiB banks of data: 40 KiB, a 128 KiB image whose second
+        /// bank is all 0xFF, and one whose last byte that is not 0xFF is at 0x7100.
+        /// </summary>
+        public static TheoryData<byte[]> OtherSizes()
+        {
+            byte[] blankSecondBank = Dock.Image(0x20000, 0x0102);
+            for (int i = 0x10000; i < 0x20000; i++)
+                blankSecondBank[i] = 0xFF;
+            byte[] endsAtPageStart = Dock.Image(0x10000, 0x0103);
+            for (int i = 0x7101; i < 0x10000; i++)
+                endsAtPageStart[i] = 0xFF;
+            endsAtPageStart[0x7100] = 0x00;
+            return new TheoryData<byte[]> { Dock.Image(40 * 1024, 0x0101), blankSecondBank, endsAtPageStart };
+        }
+    }
 }
