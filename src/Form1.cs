@@ -1658,7 +1658,9 @@ namespace RTD2188_UPDATER
 
         private void Form1_KeyDown(object sender, KeyEventArgs e)
         {
-            
+            // Ctrl+D shows the hidden Dump button.
+            if (e.Control && e.KeyCode == Keys.D)
+                button_dumpFw1.Visible = true;
         }
 
         /// <summary>
