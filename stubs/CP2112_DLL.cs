@@ -3,7 +3,8 @@
 // SPI flash. It is not the bridge's library: it holds only the members that Form1 and
 // RTD2188_API call, and its chip model follows the register sequences of those two callers.
 // Settings: CP2112_STUB_DOCKS (docks attached, default 1) and CP2112_STUB_DIR (folder of
-// rtd2188-1.bin and rtd2188-2.bin, default cp2112-stub in the temp folder).
+// rtd2188-1.bin and rtd2188-2.bin, default cp2112-stub in the temp folder). Open loads both
+// files (a missing one is an erased flash) and Close writes them back.
 using System;
 using System.Collections.Generic;
 using System.IO;

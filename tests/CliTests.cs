@@ -13,14 +13,7 @@ namespace RTD2188_UPDATER.Tests
         [Fact]
         public void VersionIsReadFromBothChipsFlash()
         {
-            var flash1 = Dock.Padded(new byte[0]);
-            var flash2 = Dock.Padded(new byte[0]);
-            flash1[0x7005] = 0x12;
-            flash1[0x7006] = 0x34;
-            flash2[0x7005] = 0x05;
-            flash2[0x7006] = 0x67;
-            Dock.Save("rtd2188-1.bin", flash1);
-            Dock.Save("rtd2188-2.bin", flash2);
+            Dock.SaveVersions(0x1234, 0x0567);
 
             Assert.Equal(0, Dock.Cli(out string output, "-v"));
             Assert.Contains("RTD2188 FW1 version: 1234", output);

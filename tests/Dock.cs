@@ -51,6 +51,20 @@ namespace RTD2188_UPDATER.Tests
             return flash;
         }
 
+        /// <summary>
+        /// Writes both chips' flash files: erased, but for each chip's version at 0x7005.
+        /// </summary>
+        public static void SaveVersions(params int[] versions)
+        {
+            for (int chip = 1; chip <= versions.Length; chip++)
+            {
+                byte[] flash = Padded(new byte[0]);
+                flash[0x7005] = (byte)(versions[chip - 1] >> 8);
+                flash[0x7006] = (byte)versions[chip - 1];
+                Save("rtd2188-" + chip + ".bin", flash);
+            }
+        }
+
         public static byte[] Flash(int chip)
         {
             return File.ReadAllBytes(Path.Combine(Dir, "rtd2188-" + chip + ".bin"));

@@ -24,14 +24,7 @@ namespace RTD2188_UPDATER.Tests
         [Fact]
         public void ReadVersionFillsBothLabelsFromFlash()
         {
-            var flash1 = Dock.Padded(new byte[0]);
-            var flash2 = Dock.Padded(new byte[0]);
-            flash1[0x7005] = 0x12;
-            flash1[0x7006] = 0x34;
-            flash2[0x7005] = 0x05;
-            flash2[0x7006] = 0x67;
-            Dock.Save("rtd2188-1.bin", flash1);
-            Dock.Save("rtd2188-2.bin", flash2);
+            Dock.SaveVersions(0x1234, 0x0567);
 
             Window.Run(form =>
             {
