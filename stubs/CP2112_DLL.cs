@@ -30,7 +30,8 @@ namespace SLAB_HID_TO_SMBUS
         static bool opened;
         static Chip[] chips;
         static int selected;
-        static byte pendingSlave, pendingRegister;
+        static bool readPending;
+        static byte pendingRegister;
         static ushort pendingCount;
         static readonly Queue<byte> readQueue = new Queue<byte>();
 
@@ -259,7 +260,7 @@ namespace SLAB_HID_TO_SMBUS
         {
             if (!IsValid(device) || slaveAddress != 0x94)
                 return _USBXPRESS_RESULT.USB_XPRESS_FAILURE;
-            pendingSlave = slaveAddress;
+            readPending = true;
             pendingRegister = targetAddress[0];
             pendingCount = numBytesToRead;
             return _USBXPRESS_RESULT.USB_XPRESS_SUCCESS;
@@ -267,11 +268,11 @@ namespace SLAB_HID_TO_SMBUS
 
         public static _USBXPRESS_RESULT HidSmbus_ForceReadResponse(IntPtr device, ushort numBytesToRead)
         {
-            if (!IsValid(device) || pendingSlave == 0)
+            if (!IsValid(device) || !readPending)
                 return _USBXPRESS_RESULT.USB_XPRESS_FAILURE;
             for (int i = 0; i < pendingCount; i++)
                 readQueue.Enqueue(chips[selected].Read(pendingRegister));
-            pendingSlave = 0;
+            readPending = false;
             return _USBXPRESS_RESULT.USB_XPRESS_SUCCESS;
         }
 

@@ -84,9 +84,9 @@ namespace RTD2188_UPDATER.Tests
             throw new InvalidOperationException("no " + typeof(T).Name + " in " + parent.Text);
         }
 
-        public static void Click(Form1 form, string handler)
+        public static void Click(Form1 form, string handler, EventArgs args = null)
         {
-            typeof(Form1).GetMethod(handler, Private).Invoke(form, new object[] { form, EventArgs.Empty });
+            typeof(Form1).GetMethod(handler, Private).Invoke(form, new object[] { form, args ?? EventArgs.Empty });
         }
 
         public static T Get<T>(Form1 form, string field)

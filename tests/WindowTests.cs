@@ -127,8 +127,7 @@ namespace RTD2188_UPDATER.Tests
             string dump = Path.Combine(Dock.Dir, "dump.bin");
             Window.Run(form =>
             {
-                var handler = typeof(Form1).GetMethod("Form1_KeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-                handler.Invoke(form, new object[] { form, new KeyEventArgs(Keys.Control | Keys.D) });
+                Window.Click(form, "Form1_KeyDown", new KeyEventArgs(Keys.Control | Keys.D));
                 Button button = Window.Get<Button>(form, "button_dumpFw1");
                 Assert.True(button.Visible);
 
