@@ -1823,11 +1823,12 @@ namespace RTD2188_UPDATER
                     progressBar1.Value = 0;
                     progressBar1.Visible = true;
                     progressBar1.Enabled = true;
-                    new Thread(Rtd2188FwUpdate)
+                    newth = new Thread(Rtd2188FwUpdate)
                     {
                         CurrentCulture = Thread.CurrentThread.CurrentCulture,
                         CurrentUICulture = Thread.CurrentThread.CurrentUICulture
-                    }.Start();
+                    };
+                    newth.Start();
                 }
                 else if (deviceCounter > 1) //more than one device connected
                 {

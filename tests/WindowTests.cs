@@ -1,4 +1,5 @@
 using System.IO;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -102,6 +103,22 @@ namespace RTD2188_UPDATER.Tests
                 Window.Click(form, "button_readFw_Click");
                 Assert.Equal("1234", Window.Get<Label>(form, "label_ver1").Text);
                 Assert.Equal("567", Window.Get<Label>(form, "label_ver2").Text);
+            });
+        }
+
+        [Fact]
+        public void ClosingDuringUpdateStopsTheWorker()
+        {
+            string fw1 = Dock.Save("fw1.bin", Dock.Image(0x20000, 0x1234));
+            string fw2 = Dock.Save("fw2.bin", Dock.Image(0x20000, 0x0567));
+            Window.Run(form =>
+            {
+                Window.Choose(form, "button_selectFw1_Click", fw1);
+                Window.Choose(form, "button_selectFw2_Click", fw2);
+                Window.Click(form, "button_updateFW_Click");
+                Thread worker = Window.Get<Thread>(form, "newth");
+                form.Close();
+                Assert.True(worker.Join(5000));
             });
         }
 
