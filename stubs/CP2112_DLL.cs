@@ -124,7 +124,7 @@ namespace SLAB_HID_TO_SMBUS
                 }
             }
 
-            void Erase(int start, int length)
+            public void Erase(int start, int length)
             {
                 for (int i = start; i < start + length; i++)
                     flash[i] = 0xFF;
@@ -201,8 +201,7 @@ namespace SLAB_HID_TO_SMBUS
                 chips[i] = new Chip();
                 string file = FlashFile(i);
                 chips[i].flash = new byte[FlashSize];
-                for (int a = 0; a < FlashSize; a++)
-                    chips[i].flash[a] = 0xFF;
+                chips[i].Erase(0, FlashSize);
                 if (File.Exists(file))
                 {
                     byte[] saved = File.ReadAllBytes(file);
