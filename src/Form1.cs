@@ -1008,9 +1008,9 @@ namespace RTD2188_UPDATER
         /// <summary>
         /// Reads bytes2read bytes, capped at 512, from the register in req of the device at
         /// slaveAddress. It loops on GetReadResponse until the count is reached, placing each
-        /// report's bytes after the previous ones. The index check drops bytes past the count. An
-        /// exception ends the read and still returns the array, with unread bytes left at 0, so a
-        /// failed read looks like zero data.
+        /// report's bytes after the previous ones. The index check drops bytes past the count. A
+        /// failed response or an exception ends the read and still returns the array, with unread
+        /// bytes left at 0, so a failed read looks like zero data.
         /// </summary>
         byte[] AddressRead(byte slaveAddress, byte [] req, ushort bytes2read)
         {
@@ -1028,7 +1028,8 @@ namespace RTD2188_UPDATER
                 while (bytes_read < bytes2read)
                 {
                     byte read = 0;
-                    CP2112_DLL.HidSmbus_GetReadResponse(connectedDevice, ref rsp, buff, 61, ref read);
+                    if (CP2112_DLL.HidSmbus_GetReadResponse(connectedDevice, ref rsp, buff, 61, ref read) != _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
+                        break;
                     for (int i = 0; i < read; i++)
                     {
                         int dix = bytes_read + i;
@@ -1232,6 +1233,7 @@ namespace RTD2188_UPDATER
             Byte[] arrBuf = new Byte[fileLen];
 
             arrBuf = br.ReadBytes((int)fileLen);
+            fs.Close();
             int offset = 0;
             //Start collect.
             fwPart = new FILEPARTINFO();
@@ -1468,6 +1470,7 @@ namespace RTD2188_UPDATER
                     fileParts.Add(part);
                 }
                 Rtd2188Reset();
+                CP2112_DLL.HidSmbus_Close(connectedDevice);
 
                 Stream imageFsWirte = (FileStream)dg.OpenFile();
                 BinaryWriter imageByteWrite = new BinaryWriter(imageFsWirte);
@@ -1525,6 +1528,7 @@ namespace RTD2188_UPDATER
             if (CP2112_DLL.HidSmbus_SetSmbusConfig(connectedDevice, 480000, 0x02, 0, 20, 20, 0, 0x03) != _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
             {
                 Console.WriteLine("<FAIL> config bus.");
+                CP2112_DLL.HidSmbus_Close(connectedDevice);
                 return 10;
             }
             return 0;
@@ -1550,7 +1554,7 @@ namespace RTD2188_UPDATER
             if (Rtd2188EnterIsp(isFW1) == false)
             {
                 Console.WriteLine("<WARN> enter ISP mode again.");
-                if(Rtd2188EnterIsp(true) == false)
+                if(Rtd2188EnterIsp(isFW1) == false)
                 {
                     Console.WriteLine("<ERR> Cannot enter ISP mode.");
                     CP2112_DLL.HidSmbus_Close(connectedDevice);

@@ -69,12 +69,13 @@ namespace RTD2188_UPDATER
             {
                 // Passing 0 (SW_HIDE) hides the main window of whichever process owned the
                 // foreground window at startup, so the window that launched the program disappears
-                // while the form runs.
+                // while the form runs. 5 (SW_SHOW) shows it again once the form has closed.
                 ShowWindow(foregroundProcess.MainWindowHandle, 0);
 
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
                 Application.Run(new Form1());
+                ShowWindow(foregroundProcess.MainWindowHandle, 5);
             }
             else //Run CLI
             {

@@ -107,6 +107,7 @@ namespace RTD2188_UPDATER
             if (CP2112_DLL.HidSmbus_SetSmbusConfig(connectedDevice, 480000, 0x02, 0, 20, 20, 0, 0x02 | 1) != 0)
             {
                 Console.WriteLine("<FAIL> config bus.");
+                CP2112_DLL.HidSmbus_Close(connectedDevice);
                 return 10;
             }
             return 0;
@@ -821,8 +822,8 @@ namespace RTD2188_UPDATER
 
         /// <summary>
         /// Writes req, then reads bytes2read bytes, capped at 512, collecting the bridge's
-        /// responses of up to 61 bytes each. Any exception is swallowed, so the caller gets a
-        /// zero-filled array of the requested length.
+        /// responses of up to 61 bytes each. A failed response (a timeout, say) ends the read and
+        /// any exception is swallowed, so the bytes not read stay 0.
         /// </summary>
         private byte[] AddressRead(byte slaveAddress, byte[] req, UInt16 bytes2read)
         {
@@ -840,7 +841,8 @@ namespace RTD2188_UPDATER
                 for (UInt16 offset = 0; offset < bytes2read; )
                 {
                     byte numBytesRead = 0;
-                    CP2112_DLL.HidSmbus_GetReadResponse(connectedDevice, ref status, temp, 61, ref numBytesRead);
+                    if (CP2112_DLL.HidSmbus_GetReadResponse(connectedDevice, ref status, temp, 61, ref numBytesRead) != 0)
+                        break;
                     for (int i = 0; i < numBytesRead; i++)
                     {
                         int idx = offset + i;
@@ -900,6 +902,7 @@ namespace RTD2188_UPDATER
 
             byte[] BinBuf = new byte[fileImageTotalSize];
 			BinBuf = binRead.ReadBytes(fileImageTotalSize);
+            infileBuf.Close();
             int BinCnt = 0;
             FILEPARTINFO FilePartBuf = new FILEPARTINFO();
             FilePartBuf.PartStartAddress = 0; FilePartBuf.PartEndAddress = 0;
@@ -972,9 +975,8 @@ namespace RTD2188_UPDATER
             if (!Rtd2188EnterIsp(isFW1))
             {
                 Console.WriteLine("<WARN> enter ISP mode again.");
-                // The second attempt always selects the first mux channel, whatever isFW1 asked
-                // for.
-                if (!Rtd2188EnterIsp(true))
+                // The second attempt selects the same mux channel as the first.
+                if (!Rtd2188EnterIsp(isFW1))
                 {
                     Console.WriteLine("<ERR> Cannot enter ISP mode.");
                     CP2112_DLL.HidSmbus_Close(connectedDevice);

@@ -72,6 +72,7 @@ namespace RTD2188_UPDATER
             const int OFFSET = 0x7000;
             FileStream infilestream = File.Open(image, FileMode.Open, FileAccess.Read, FileShare.Read);
             byte[] img = new BinaryReader(infilestream).ReadBytes((int)(infilestream.Length));
+            infilestream.Close();
             if (img.Length < OFFSET + 7 || img[OFFSET] != 0x55 || img[OFFSET + 1] != 0xAA)
             {
                 System.Console.WriteLine("<ERR> Wrong TAG.");
@@ -214,8 +215,7 @@ namespace RTD2188_UPDATER
 
                         System.Console.WriteLine("");
                         System.Console.WriteLine("[UPDATE FW1] image: {0}", fw1_image);
-                        // Each update overwrites result. If FW1 fails and FW2 then succeeds, the
-                        // method returns 0.
+                        // A failed FW1 update keeps its code in result, even if FW2 then succeeds.
                         result = rtd2188_api.Rtd2188Update(fw1_image, true);
                         if (result == 0)
                         {
@@ -235,14 +235,15 @@ namespace RTD2188_UPDATER
 
                         System.Console.WriteLine("");
                         System.Console.WriteLine("[UPDATE FW2] image: {0}", fw2_image);
-                        result = rtd2188_api.Rtd2188Update(fw2_image, false);
-                        if (result == 0)
+                        int fw2Result = rtd2188_api.Rtd2188Update(fw2_image, false);
+                        if (fw2Result == 0)
                         {
                             System.Console.WriteLine("[UPDATE FW2] Completed");
                         }
                         else
                         {
                             System.Console.WriteLine("[UPDATE FW2] Failed");
+                            result = fw2Result;
                         }
                     }
                     DateTime t2 = DateTime.Now;

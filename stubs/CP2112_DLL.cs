@@ -2,9 +2,11 @@
 // the dock behind it: an I2C mux at 0xE0 and two RTD2188 chips at 0x94, each with a 512 KiB
 // SPI flash. It is not the bridge's library: it holds only the members that Form1 and
 // RTD2188_API call, and its chip model follows the register sequences of those two callers.
-// Settings: CP2112_STUB_DOCKS (docks attached, default 1) and CP2112_STUB_DIR (folder of
-// rtd2188-1.bin and rtd2188-2.bin, default cp2112-stub in the temp folder). Open loads both
-// files (a missing one is an erased flash) and Close writes them back.
+// Settings: CP2112_STUB_DOCKS (docks attached, default 1), CP2112_STUB_DIR (folder of
+// rtd2188-1.bin and rtd2188-2.bin, default cp2112-stub in the temp folder) and
+// CP2112_STUB_SILENT (chip 1 or 2 that does not answer: its writes are lost and its reads
+// return no bytes, as on a timeout). Open loads both files (a missing one is an erased flash)
+// and Close writes them back.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -30,6 +32,7 @@ namespace SLAB_HID_TO_SMBUS
         static bool opened;
         static Chip[] chips;
         static int selected;
+        static int silent;
         static bool readPending;
         static byte pendingRegister;
         static ushort pendingCount;
@@ -209,6 +212,8 @@ namespace SLAB_HID_TO_SMBUS
                 }
                 chips[i].LoadVersion();
             }
+            int chip;
+            silent = int.TryParse(Environment.GetEnvironmentVariable("CP2112_STUB_SILENT"), out chip) ? chip - 1 : -1;
             readQueue.Clear();
             opened = true;
             device = handle;
@@ -250,7 +255,8 @@ namespace SLAB_HID_TO_SMBUS
             }
             if (slaveAddress != 0x94)
                 return _USBXPRESS_RESULT.USB_XPRESS_FAILURE;
-            chips[selected].Write(buffer[0], buffer, numBytesToWrite);
+            if (selected != silent)
+                chips[selected].Write(buffer[0], buffer, numBytesToWrite);
             return _USBXPRESS_RESULT.USB_XPRESS_SUCCESS;
         }
 
@@ -269,7 +275,7 @@ namespace SLAB_HID_TO_SMBUS
         {
             if (!IsValid(device) || !readPending)
                 return _USBXPRESS_RESULT.USB_XPRESS_FAILURE;
-            for (int i = 0; i < pendingCount; i++)
+            for (int i = 0; i < pendingCount && selected != silent; i++)
                 readQueue.Enqueue(chips[selected].Read(pendingRegister));
             readPending = false;
             return _USBXPRESS_RESULT.USB_XPRESS_SUCCESS;

@@ -58,6 +58,20 @@ namespace RTD2188_UPDATER.Tests
         }
     
         [Theory]
+        [InlineData(1)]
+        [InlineData(2)]
+        public void ChipThatDoesNotAnswerFailsOnlyItsOwnUpdate(int silent)
+        {
+            Dock.Attach(1, silent);
+            byte[] image1 = Dock.Image(0x10000, 0x1234);
+            byte[] image2 = Dock.Image(0x10000, 0x0567);
+
+            Assert.Equal(11, Dock.Cli(out string output, "-f1", Dock.Save("fw1.bin", image1), "-f2", Dock.Save("fw2.bin", image2)));
+            Assert.Equal(Dock.Padded(new byte[0]), Dock.Flash(silent));
+            Assert.Equal(Dock.Padded(silent == 1 ? image2 : image1), Dock.Flash(3 - silent));
+        }
+
+        [Theory]
         [MemberData(nameof(Images.OtherSizes), MemberType = typeof(Images))]
         public void ImagesOfOtherSizesFlash(byte[] image)
         {

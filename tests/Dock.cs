@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -14,12 +15,17 @@ namespace RTD2188_UPDATER.Tests
         public const int FlashSize = 512 * 1024;
         public static string Dir;
 
-        public static void Attach(int docks = 1)
+        /// <summary>
+        /// A new folder for both chips' flash, the number of docks, and the chip (1 or 2) that does
+        /// not answer on the bus, 0 for none.
+        /// </summary>
+        public static void Attach(int docks = 1, int silent = 0)
         {
             Dir = Path.Combine(Path.GetTempPath(), "rtd2188-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Dir);
             Environment.SetEnvironmentVariable("CP2112_STUB_DIR", Dir);
             Environment.SetEnvironmentVariable("CP2112_STUB_DOCKS", docks.ToString());
+            Environment.SetEnvironmentVariable("CP2112_STUB_SILENT", silent.ToString());
         }
 
         /// <summary>
@@ -72,6 +78,7 @@ namespace RTD2188_UPDATER.Tests
 
         /// <summary>
         /// Runs the command line as Program.Main does and returns its exit code and what it printed.
+        /// A run that has not ended within a minute fails the test.
         /// </summary>
         public static int Cli(out string output, params string[] args)
         {
@@ -80,7 +87,9 @@ namespace RTD2188_UPDATER.Tests
             Console.SetOut(writer);
             try
             {
-                return new RTD2188_CLI().Rtd2188CliUpdate(args);
+                var run = Task.Run(() => new RTD2188_CLI().Rtd2188CliUpdate(args));
+                Assert.True(run.Wait(TimeSpan.FromMinutes(1)), "the command line hangs");
+                return run.Result;
             }
             finally
             {

@@ -107,6 +107,24 @@ namespace RTD2188_UPDATER.Tests
         }
 
         [Fact]
+        public void ChipThatDoesNotAnswerFailsOnlyItsOwnUpdate()
+        {
+            Dock.Attach(1, 2);
+            byte[] image1 = Dock.Image(0x10000, 0x1234);
+            string fw1 = Dock.Save("fw1.bin", image1);
+            string fw2 = Dock.Save("fw2.bin", Dock.Image(0x10000, 0x0567));
+            Window.Run(form =>
+            {
+                Window.Choose(form, "button_selectFw1_Click", fw1);
+                Window.Choose(form, "button_selectFw2_Click", fw2);
+                Window.Update(form);
+                Assert.Equal("NG", Window.Get<Label>(form, "label_done").Text);
+                Assert.Equal("Updated FW1 completed, FW2 failed.", Window.Get<Label>(form, "label_msg").Text);
+                Assert.Equal(Dock.Padded(image1), Dock.Flash(1));
+            });
+        }
+
+        [Fact]
         public void ClosingDuringUpdateStopsTheWorker()
         {
             string fw1 = Dock.Save("fw1.bin", Dock.Image(0x20000, 0x1234));
