@@ -1086,8 +1086,8 @@ namespace RTD2188_UPDATER
         /// Reads both chips' versions in one session. Mux 4,4 selects chip 1 and 5,5 selects chip
         /// 2, as in Rtd2188EnterIsp. For each chip, the high byte comes from index 0x04 and the low
         /// byte from index 0x07 through 0xF4/0xF5. Bytes 0x01 and 0x23 show as "123", because "X"
-        /// drops leading zeros. A read that returns other than one byte leaves that half of version
-        /// unchanged.
+        /// drops leading zeros. Each chip starts from 0, and a read that returns other than one byte
+        /// leaves that half of version at 0.
         /// </summary>
         private void read_version()
         {
@@ -1162,6 +1162,7 @@ namespace RTD2188_UPDATER
                 label_ver1.Text = version.ToString("X");
                 fw_ver1 = version;  //save FW Ver to global variable
 
+                version = 0;
                 CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, mux_i2c, new byte[] { 0x05, 0x05 }, 2);
 
                 CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0x6F, 0x81 }, 2);

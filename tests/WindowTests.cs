@@ -22,16 +22,19 @@ namespace RTD2188_UPDATER.Tests
             });
         }
 
-        [Fact]
-        public void ReadVersionFillsBothLabelsFromFlash()
+        [Theory]
+        [InlineData(0, "567")]
+        [InlineData(2, "0")]
+        public void ReadVersionFillsBothLabelsFromFlash(int silent, string version2)
         {
+            Dock.Attach(1, silent);
             Dock.SaveVersions(0x1234, 0x0567);
 
             Window.Run(form =>
             {
                 Window.Click(form, "button_readFw_Click");
                 Assert.Equal("1234", Window.Get<Label>(form, "label_ver1").Text);
-                Assert.Equal("567", Window.Get<Label>(form, "label_ver2").Text);
+                Assert.Equal(version2, Window.Get<Label>(form, "label_ver2").Text);
             });
         }
 
