@@ -10,14 +10,13 @@ namespace RTD2188_UPDATER
     {
         private const UInt16 vid = 0x10C4;              //Silicon Labs Vendor ID
         private const UInt16 pid = 0xEA90;               //CP2112 Default Product ID
-        private const byte crc_block = 222;
-        private const byte crc_sector = 9;
+        private const byte crc_block = 0xDE;
+        private const byte crc_sector = 0x09;
         /// <summary>
-        /// SMBus addresses here are in 8-bit form as the CP2112 library takes them: 148 is 0x94 and
-        /// 224 is 0xE0.
+        /// SMBus addresses here are in 8-bit form, as the CP2112 library takes them.
         /// </summary>
-        private const byte rtd2188_i2c = 148;
-        private const byte mux_i2c = 224;
+        private const byte rtd2188_i2c = 0x94;
+        private const byte mux_i2c = 0xE0;
         /// <summary>
         /// Static, so all instances share one bridge handle.
         /// </summary>
@@ -78,7 +77,7 @@ namespace RTD2188_UPDATER
         private int openCp2112Device()
         {
             UInt32 pNumDevice = 0;
-            if (CP2112_DLL.HidSmbus_GetNumDevices(ref pNumDevice, vid, pid) == 0)
+            if (CP2112_DLL.HidSmbus_GetNumDevices(ref pNumDevice, vid, pid) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
             {
                 if (pNumDevice < 1)
                     return 6;
@@ -92,11 +91,11 @@ namespace RTD2188_UPDATER
             }
 
             // Any handle left open from an earlier run is closed before reopening.
-            if (isOpen() && CP2112_DLL.HidSmbus_Close(connectedDevice) != 0)
+            if (isOpen() && CP2112_DLL.HidSmbus_Close(connectedDevice) != _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
                 Console.WriteLine("<WARN> device closed not success.");
 
             // Open device
-            if (CP2112_DLL.HidSmbus_Open(ref connectedDevice, 0, vid, pid) != 0)
+            if (CP2112_DLL.HidSmbus_Open(ref connectedDevice, 0, vid, pid) != _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
             {
                 Console.WriteLine("<FAIL> opened device.");
                 return 8;
@@ -104,7 +103,7 @@ namespace RTD2188_UPDATER
 
             // Sets the bus to 480 kHz with bridge address 0x02, 20 ms write and read timeouts, and
             // 3 transfer retries.
-            if (CP2112_DLL.HidSmbus_SetSmbusConfig(connectedDevice, 480000, 0x02, 0, 20, 20, 0, 0x02 | 1) != 0)
+            if (CP2112_DLL.HidSmbus_SetSmbusConfig(connectedDevice, 480000, 0x02, 0, 20, 20, 0, 0x03) != _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
             {
                 Console.WriteLine("<FAIL> config bus.");
                 CP2112_DLL.HidSmbus_Close(connectedDevice);
@@ -129,7 +128,7 @@ namespace RTD2188_UPDATER
 
                 // Gives the mux time to switch before the chip is addressed behind it.
                 Thread.Sleep(10);
-                if (CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0x6f, 0x80 }, 2) == 0)
+                if (CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0x6f, 0x80 }, 2) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
                 {
                     if ((AddressRead(rtd2188_i2c, new byte[] { 0x6f }, 1)[0] & 0x80) != 0x80)
                     {
@@ -161,7 +160,7 @@ namespace RTD2188_UPDATER
             {
                 byte[] tempbuf = AddressRead(rtd2188_i2c, new byte[] { 0xee }, 1);
                 tempbuf[0] |= 0x02;
-                if (CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0xee, tempbuf[0] }, 2) == 0)
+                if (CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0xee, tempbuf[0] }, 2) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
                 {
                     Thread.Sleep(10);
                     Console.WriteLine("<INFO> reset device");
@@ -561,20 +560,20 @@ namespace RTD2188_UPDATER
                 {
                     i = 0;
                     wrBuf[0] = 0x70;
-                    if (CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, wrBuf, 61) == 0)
+                    if (CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, wrBuf, 61) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
                     {
                         int retryCountTransferStatus;
                         for (retryCountTransferStatus = 5; retryCountTransferStatus > 0; retryCountTransferStatus--)
                         {
-                            if (CP2112_DLL.HidSmbus_TransferStatusRequest(connectedDevice) == 0)
+                            if (CP2112_DLL.HidSmbus_TransferStatusRequest(connectedDevice) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
                             {
                                 byte statusCode = 0;
                                 byte detail = 0;
                                 ushort numRetries = 0;
                                 ushort bytesRead = 0;
-                                if (CP2112_DLL.HidSmbus_GetTransferStatusResponse(connectedDevice, ref statusCode, ref detail, ref numRetries, ref bytesRead) == 0)
+                                if (CP2112_DLL.HidSmbus_GetTransferStatusResponse(connectedDevice, ref statusCode, ref detail, ref numRetries, ref bytesRead) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
                                 {
-                                    if (statusCode == 0x02 || statusCode == 0x00)
+                                    if (statusCode == CP2112_DLL.HID_SMBUS_S0.HID_SMBUS_S0_COMPLETE || statusCode == CP2112_DLL.HID_SMBUS_S0.HID_SMBUS_S0_IDLE)
                                             break;
                                 }
                                 else
@@ -600,20 +599,20 @@ namespace RTD2188_UPDATER
                 // One is added so the length includes the leading 0x70 register byte. For example,
                 // 2 data bytes are sent as 3.
                 i++;
-                if (CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, wrBuf, (byte)i) == 0)
+                if (CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, wrBuf, (byte)i) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
                 {
                     int retryCountTransfer;
                     for (retryCountTransfer = 5; retryCountTransfer > 0; retryCountTransfer--)
                     {
-                        if(CP2112_DLL.HidSmbus_TransferStatusRequest(connectedDevice) == 0)
+                        if(CP2112_DLL.HidSmbus_TransferStatusRequest(connectedDevice) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
                         {
                             byte statusCode = 0;
                             byte detail = 0;
                             ushort numRetries = 0;
                             ushort bytesRead = 0;
-                            if (CP2112_DLL.HidSmbus_GetTransferStatusResponse(connectedDevice, ref statusCode, ref detail, ref numRetries, ref bytesRead) == 0)
+                            if (CP2112_DLL.HidSmbus_GetTransferStatusResponse(connectedDevice, ref statusCode, ref detail, ref numRetries, ref bytesRead) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
                             {
-                                if (statusCode == 0x02 || statusCode == 0x00)
+                                if (statusCode == CP2112_DLL.HID_SMBUS_S0.HID_SMBUS_S0_COMPLETE || statusCode == CP2112_DLL.HID_SMBUS_S0.HID_SMBUS_S0_IDLE)
                                         break;
                             }
                             else
@@ -634,7 +633,7 @@ namespace RTD2188_UPDATER
 
             // This start-and-poll step is the same as the one in the block writer. Here, however,
             // a timeout on bit 0x20 makes the whole write return false.
-            if (CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0x6f, 0xb2 }, 2) == 0)
+            if (CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0x6f, 0xb2 }, 2) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
             {
                 if ((AddressRead(rtd2188_i2c, new byte[] { 0x6f }, 1)[0] & 0x20) != 0)
                 {
@@ -717,22 +716,23 @@ namespace RTD2188_UPDATER
                     {
                         i = 0;
                         write_buf[0] = 0x70;
-                        if (CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, write_buf, 61) == 0)
+                        if (CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, write_buf, 61) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
                         {
                             int retryCountTransferStatus;
                             for (retryCountTransferStatus = 5; retryCountTransferStatus > 0; retryCountTransferStatus--)
                             {
-                                if (CP2112_DLL.HidSmbus_TransferStatusRequest(connectedDevice) == 0)
+                                if (CP2112_DLL.HidSmbus_TransferStatusRequest(connectedDevice) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
                                 {
                                     byte statusCode = 0;
                                     byte detail = 0;
                                     ushort numRetries = 0;
                                     ushort bytesRead = 0;
-                                    if (CP2112_DLL.HidSmbus_GetTransferStatusResponse(connectedDevice, ref statusCode, ref detail, ref numRetries, ref bytesRead) == 0)
+                                    if (CP2112_DLL.HidSmbus_GetTransferStatusResponse(connectedDevice, ref statusCode, ref detail, ref numRetries, ref bytesRead) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
                                     {
-                                        // Status 0x00 or 0x02 from the bridge ends the wait. Any
-                                        // other status retries the status query up to 5 times.
-                                        if (statusCode == 0x02 || statusCode == 0x00)
+                                        // A COMPLETE or IDLE status from the bridge ends the
+                                        // wait. Any other status retries the status query up to 5
+                                        // times.
+                                        if (statusCode == CP2112_DLL.HID_SMBUS_S0.HID_SMBUS_S0_COMPLETE || statusCode == CP2112_DLL.HID_SMBUS_S0.HID_SMBUS_S0_IDLE)
                                             break;
                                     }
                                     else
@@ -749,7 +749,7 @@ namespace RTD2188_UPDATER
                             // A failed packet write is resent once after 5 ms. Only a second
                             // failure aborts the block.
                             Thread.Sleep(5);
-                            if (CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, write_buf, 61) != 0)
+                            if (CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, write_buf, 61) != _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
                             {
                                 Console.WriteLine("<FAIL> HidSmbus_WriteRequest@Rtd2188WriteBlockDateToFlash.");
                                 return false;
@@ -761,20 +761,20 @@ namespace RTD2188_UPDATER
                 {
                     write_buf[0] = 0x70;
                     i++;
-                    if (CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, write_buf, i) == 0)
+                    if (CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, write_buf, i) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
                     {
                         int retryCountTransfer;
                         for (retryCountTransfer = 5; retryCountTransfer > 0; retryCountTransfer--)
                         {
-                            if (CP2112_DLL.HidSmbus_TransferStatusRequest(connectedDevice) == 0)
+                            if (CP2112_DLL.HidSmbus_TransferStatusRequest(connectedDevice) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
                             {
                                 byte statusCode = 0;
                                 byte detail = 0;
                                 ushort numRetries = 0;
                                 ushort bytesRead = 0;
-                                if (CP2112_DLL.HidSmbus_GetTransferStatusResponse(connectedDevice, ref statusCode, ref detail, ref numRetries, ref bytesRead) == 0)
+                                if (CP2112_DLL.HidSmbus_GetTransferStatusResponse(connectedDevice, ref statusCode, ref detail, ref numRetries, ref bytesRead) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
                                 {
-                                    if (statusCode == 0x02 || statusCode == 0x00)
+                                    if (statusCode == CP2112_DLL.HID_SMBUS_S0.HID_SMBUS_S0_COMPLETE || statusCode == CP2112_DLL.HID_SMBUS_S0.HID_SMBUS_S0_IDLE)
                                         break;
                                 }
                                 else
@@ -790,7 +790,7 @@ namespace RTD2188_UPDATER
                 // Writing 0xB2 to 0x6F starts the page program. Bit 0x20 is then polled until it
                 // clears. A timeout here only logs a warning and waits 10 ms, and the loop carries
                 // on to the next page.
-                if (CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0x6f, 0xb2 }, 2) == 0)
+                if (CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0x6f, 0xb2 }, 2) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
                 {
                     if ((AddressRead(rtd2188_i2c, new byte[] { 0x6f }, 1)[0] & 0x20) != 0)
                     {
@@ -841,7 +841,7 @@ namespace RTD2188_UPDATER
                 for (UInt16 offset = 0; offset < bytes2read; )
                 {
                     byte numBytesRead = 0;
-                    if (CP2112_DLL.HidSmbus_GetReadResponse(connectedDevice, ref status, temp, 61, ref numBytesRead) != 0)
+                    if (CP2112_DLL.HidSmbus_GetReadResponse(connectedDevice, ref status, temp, 61, ref numBytesRead) != _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
                         break;
                     for (int i = 0; i < numBytesRead; i++)
                     {
@@ -865,7 +865,7 @@ namespace RTD2188_UPDATER
         private bool isOpen()
         {
             int opened = 0;
-            return (CP2112_DLL.HidSmbus_IsOpened(connectedDevice, ref opened) == 0 && opened == 1);
+            return (CP2112_DLL.HidSmbus_IsOpened(connectedDevice, ref opened) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS && opened == 1);
         }
 
         /// <summary>
@@ -875,7 +875,7 @@ namespace RTD2188_UPDATER
         public uint CheckDockConnection()
         {           
             uint pNumDevice = 0;
-            if (CP2112_DLL.HidSmbus_GetNumDevices(ref pNumDevice, vid, pid) == 0)
+            if (CP2112_DLL.HidSmbus_GetNumDevices(ref pNumDevice, vid, pid) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
                 return pNumDevice;
             else
                 return 0;
@@ -1059,7 +1059,7 @@ namespace RTD2188_UPDATER
             // register protected again.
             Rtd2188ControlSoftwareWP(false);
             Rtd2188Reset();
-            if (CP2112_DLL.HidSmbus_Close(connectedDevice) != 0)
+            if (CP2112_DLL.HidSmbus_Close(connectedDevice) != _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
                 Console.WriteLine("<WARN> device closed not success.");
 
 			return ret;
@@ -1120,7 +1120,7 @@ namespace RTD2188_UPDATER
             CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0xee, 0x46 }, 2);
             // Hex formatting drops leading zeros: version 0x0123 becomes "123".
             fwVerStr = verBuf.ToString("X");
-            if (CP2112_DLL.HidSmbus_Close(connectedDevice) != 0)
+            if (CP2112_DLL.HidSmbus_Close(connectedDevice) != _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
                 Console.WriteLine("<WARN> device closed not success.");
             return ret;
         }
