@@ -1498,17 +1498,17 @@ namespace RTD2188_UPDATER
             {
                 if (connectedDeviceNum < 1)
                 {
-                    return 6;
+                    return Program.PROG_ST_CP2112_NO_DEV;
                 }
                 if (connectedDeviceNum > 1)
                 {
-                    return 7;
+                    return Program.PROG_ST_CP2112_MULT_DEV;
                 }
             }
             else
             {
                 Console.WriteLine("<FAIL> cann't get device counnt.");
-                return 6;
+                return Program.PROG_ST_CP2112_NO_DEV;
             }
             
             if (isOpen())
@@ -1522,7 +1522,7 @@ namespace RTD2188_UPDATER
             if (CP2112_DLL.HidSmbus_Open(ref connectedDevice, 0, vid, pid) != _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
             {
                 Console.WriteLine("<FAIL> opened device.");
-                return 8;
+                return Program.PROG_ST_CP2112_FAIL_OPEN;
             }
 
             // Sets 480000 bit/s, 20 ms write and read timeouts, and 3 transfer retries.
@@ -1530,9 +1530,9 @@ namespace RTD2188_UPDATER
             {
                 Console.WriteLine("<FAIL> config bus.");
                 CP2112_DLL.HidSmbus_Close(connectedDevice);
-                return 10;
+                return Program.PROG_ST_CP2112_FAIL_CONFIG;
             }
-            return 0;
+            return Program.PROG_ST_SUCCESS;
         }
 
         /// <summary>
@@ -1545,7 +1545,7 @@ namespace RTD2188_UPDATER
         {
             int errorCode = 0;
             if (image == string.Empty)
-                return 2;
+                return Program.PROG_ST_WRONG_IMAGE;
             List<FILEPARTINFO> fileParts = LoadImageFile(image);
             errorCode = openCp2112Device();
             if ( errorCode!= 0)
@@ -1559,7 +1559,7 @@ namespace RTD2188_UPDATER
                 {
                     Console.WriteLine("<ERR> Cannot enter ISP mode.");
                     CP2112_DLL.HidSmbus_Close(connectedDevice);
-                    return 11;
+                    return Program.PROG_ST_FAIL_UPDATE_ISP;
                 }
             }
             else
@@ -1591,7 +1591,7 @@ namespace RTD2188_UPDATER
             {
                 Console.WriteLine("<ERR> Erase Bank0 failed (boot flag).");
                 CP2112_DLL.HidSmbus_Close(connectedDevice);
-                return 12;
+                return Program.PROG_ST_FAIL_UPDATE_ERASE;
             }
             Console.WriteLine("<INFO> Erase Bank0 .");
             // flashAddress, i << 16, matches PartStartAddress of part i, since parts are 64 KiB
@@ -1605,7 +1605,7 @@ namespace RTD2188_UPDATER
                     {
                         Console.WriteLine("<ERR> Erase Bank={0} failed.",i);
                         CP2112_DLL.HidSmbus_Close(connectedDevice);
-                        return 12;
+                        return Program.PROG_ST_FAIL_UPDATE_ERASE;
                     }
                     Console.WriteLine("<INFO> Erase Bank{0}-{1:X}.",i,flashAddress);
                 }
@@ -1616,7 +1616,7 @@ namespace RTD2188_UPDATER
                 {
                     Console.WriteLine("<ERR> Program Bank={0}, WriteBytes={1:X} failed.", i, std_prog_bytes);
                     CP2112_DLL.HidSmbus_Close(connectedDevice);
-                    return 13;
+                    return Program.PROG_ST_FAIL_UPDATE_PROG_DATA;
                 }
                 Console.WriteLine("<INFO> Program Bank{0} -Start:{1:X},WriteBytes:{2:X} .", i, flashAddress , std_prog_bytes);
             }
@@ -1658,7 +1658,7 @@ namespace RTD2188_UPDATER
             Rtd2188Reset();
             //END programming flow.
             CP2112_DLL.HidSmbus_Close(connectedDevice);
-            return 0;
+            return Program.PROG_ST_SUCCESS;
         }
 
         private void Form1_KeyDown(object sender, KeyEventArgs e)

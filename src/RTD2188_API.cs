@@ -80,14 +80,14 @@ namespace RTD2188_UPDATER
             if (CP2112_DLL.HidSmbus_GetNumDevices(ref pNumDevice, vid, pid) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
             {
                 if (pNumDevice < 1)
-                    return 6;
+                    return Program.PROG_ST_CP2112_NO_DEV;
                 if (pNumDevice > 1)
-                    return 7;
+                    return Program.PROG_ST_CP2112_MULT_DEV;
             }
             else
             {
                 Console.WriteLine("<FAIL> cann't get device counnt.");
-                return 6;
+                return Program.PROG_ST_CP2112_NO_DEV;
             }
 
             // Any handle left open from an earlier run is closed before reopening.
@@ -98,7 +98,7 @@ namespace RTD2188_UPDATER
             if (CP2112_DLL.HidSmbus_Open(ref connectedDevice, 0, vid, pid) != _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
             {
                 Console.WriteLine("<FAIL> opened device.");
-                return 8;
+                return Program.PROG_ST_CP2112_FAIL_OPEN;
             }
 
             // Sets the bus to 480 kHz with bridge address 0x02, 20 ms write and read timeouts, and
@@ -107,9 +107,9 @@ namespace RTD2188_UPDATER
             {
                 Console.WriteLine("<FAIL> config bus.");
                 CP2112_DLL.HidSmbus_Close(connectedDevice);
-                return 10;
+                return Program.PROG_ST_CP2112_FAIL_CONFIG;
             }
-            return 0;
+            return Program.PROG_ST_SUCCESS;
         }
 
         /// <summary>
@@ -965,7 +965,7 @@ namespace RTD2188_UPDATER
 
 			if(image == string.Empty)
 			{
-				return 2;
+				return Program.PROG_ST_WRONG_IMAGE;
 			}
 			List<FILEPARTINFO> FileListBuf = LoadImageFile(image);
 			ret = openCp2112Device();
@@ -980,7 +980,7 @@ namespace RTD2188_UPDATER
                 {
                     Console.WriteLine("<ERR> Cannot enter ISP mode.");
                     CP2112_DLL.HidSmbus_Close(connectedDevice);
-                    return 11;
+                    return Program.PROG_ST_FAIL_UPDATE_ISP;
                 }
             }
             else
@@ -997,7 +997,7 @@ namespace RTD2188_UPDATER
             {
                 Console.WriteLine("<ERR> Erase Bank0 failed (boot flag).");
                 CP2112_DLL.HidSmbus_Close(connectedDevice);
-                return 12;
+                return Program.PROG_ST_FAIL_UPDATE_ERASE;
             }
             Console.WriteLine("<INFO> Erase Bank0 .");
             // Banks are written from the highest down to 0, so bank 0 is completed last, just
@@ -1012,7 +1012,7 @@ namespace RTD2188_UPDATER
                     {
                         Console.WriteLine("<ERR> Erase Bank={0} failed.", i);
                         CP2112_DLL.HidSmbus_Close(connectedDevice);
-                        return 12;
+                        return Program.PROG_ST_FAIL_UPDATE_ERASE;
                     }
                     Console.WriteLine("<INFO> Erase Bank{0}-{1:X5}.",i,PageAddr);
                 }
@@ -1023,7 +1023,7 @@ namespace RTD2188_UPDATER
                 {
                     Console.WriteLine("<ERR> Program Bank={0}, WriteBytes={1:X} failed.", i, writeByteBuf);
                     CP2112_DLL.HidSmbus_Close(connectedDevice);
-                    return 13;
+                    return Program.PROG_ST_FAIL_UPDATE_PROG_DATA;
                 }
                 Console.WriteLine("<INFO> Program Bank{0} -Start:{1:X5},WriteBytes:{2:X}.",i, PageAddr,writeByteBuf);
             }
@@ -1036,7 +1036,7 @@ namespace RTD2188_UPDATER
             {
                 Console.WriteLine("<ERR> Update bootflag (0x55AA) failed.");
                 CP2112_DLL.HidSmbus_Close(connectedDevice);
-                return 15;
+                return Program.PROG_ST_FAIL_UPDATE_PROG_FLAG;
             }
             // The hardware CRC over 0x7000..0x7001 must equal the software CRC8 of the same two
             // bytes. This confirms the flag landed as written.
@@ -1046,7 +1046,7 @@ namespace RTD2188_UPDATER
             {
                 Console.WriteLine("<INFO> CRC not match SW={0:X2}, HW={1:X2}.",crc2,crc1);
                 CP2112_DLL.HidSmbus_Close(connectedDevice);
-                return 14;
+                return Program.PROG_ST_FAIL_UPDATE_PROG_CRC;
             }
             // These 16 bytes are read back only for the console dump and are not compared against
             // anything.

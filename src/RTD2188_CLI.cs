@@ -87,7 +87,7 @@ namespace RTD2188_UPDATER
         }
         public int Rtd2188CliUpdate(string[] args)
         {
-            int result = 0;
+            int result = Program.PROG_ST_SUCCESS;
             bool isReadVersion = false;
             bool isUpdateFw1 = false;
             bool isUpdateFw2 = false;
@@ -110,7 +110,7 @@ namespace RTD2188_UPDATER
                         ii++;
                         break;
                     default:
-                        result = 1;
+                        result = Program.PROG_ST_WRONG_PARA_INPUTS;
                         break;
                 }
             }
@@ -132,13 +132,13 @@ namespace RTD2188_UPDATER
                     {
                         System.Console.WriteLine("<ERR> Invalidate FW-{0}", fw1_image);
                         isUpdateFw2 = false;
-                        result = 3;
+                        result = Program.PROG_ST_FWIMAGE1_INVALID;
                     }
                 }
                 else
                 {
                     System.Console.WriteLine("<ERR> cannot find image of {0}.", fw1_image);
-                    result = 2;
+                    result = Program.PROG_ST_WRONG_IMAGE;
                 }
             }
             if (GetParameters(args, "-f2", ref fw2_image))
@@ -154,13 +154,13 @@ namespace RTD2188_UPDATER
                     {
                         System.Console.WriteLine("<ERR> Invalidate FW-{0}", fw2_image);
                         isUpdateFw2 = false;
-                        result = 4;
+                        result = Program.PROG_ST_FWIMAGE2_INVALID;
                     }
                 }
                 else
                 {
                     System.Console.WriteLine("<ERR> cannot find image of {0}.", fw2_image);
-                    result = 2;
+                    result = Program.PROG_ST_WRONG_IMAGE;
                 }
             }
             // Result codes are 1 for a bad argument, 2 for a missing image, 3 or 4 for a bad FW1
@@ -177,12 +177,12 @@ namespace RTD2188_UPDATER
                 uint dockNums = rtd2188_api.CheckDockConnection();
                 if (dockNums == 0)
                 {
-                    result = 6;
+                    result = Program.PROG_ST_CP2112_NO_DEV;
                     System.Console.WriteLine("<ERR> Not found dock, please make sure dock connected.");
                 }
                 else if (dockNums > 1)
                 {
-                    result = 7;
+                    result = Program.PROG_ST_CP2112_MULT_DEV;
                     System.Console.WriteLine("<WARN> Please make sure only one dock connected({0}).", dockNums);
                 }
                 else
