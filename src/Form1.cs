@@ -153,9 +153,7 @@ namespace RTD2188_UPDATER
                 // Gives the mux 10 ms before the chip is addressed.
                 Thread.Sleep(10);
 
-                var r = CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0x6F, 0x80 }, 2);
-                
-                if (r == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
+                if (CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0x6F, 0x80 }, 2) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
                 {
                     var bSucc = false;
                     var v1 = AddressRead(rtd2188_i2c, new byte[] {0x6F}, 1);
@@ -202,9 +200,7 @@ namespace RTD2188_UPDATER
 
                 v[0] = (byte)(v[0] | 0x02);
 
-                var r = CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0xEE, v[0] }, 2);
-                
-                if(r == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
+                if(CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0xEE, v[0] }, 2) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
                 {
                     Thread.Sleep(10); //Nessesary delay.
                     Console.WriteLine("<INFO> reset device");
@@ -227,16 +223,16 @@ namespace RTD2188_UPDATER
                 Console.WriteLine("<INFO> config default.");
 
                 CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0xF4, 0x9F }, 2);
-                var v = AddressRead(rtd2188_i2c, new byte[] { 0xF5 }, 1);
+                AddressRead(rtd2188_i2c, new byte[] { 0xF5 }, 1);
 
                 CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0xF4, 0x9F }, 2);
                 CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0xF5, 0x00 }, 2);
               
                 CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0xF4, 0x00 }, 2);
-                v = AddressRead(rtd2188_i2c, new byte[] { 0xF5 }, 1);
+                AddressRead(rtd2188_i2c, new byte[] { 0xF5 }, 1);
 
                 CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0xF4, 0x0F }, 2);
-                v = AddressRead(rtd2188_i2c, new byte[] { 0xF5 }, 1);
+                AddressRead(rtd2188_i2c, new byte[] { 0xF5 }, 1);
 
                 CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0xF4, 0x9F }, 2);
                 CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0xF5, 0x00 }, 2);
@@ -375,7 +371,7 @@ namespace RTD2188_UPDATER
             CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0xF4, 0x16 }, 2);
             // Keeps the high nibble of index 0x16, as read above, and sets the low nibble to 0x01.
             v[0] = (byte)(v[0] & 0xF0);
-            v[0] = (byte)(v[0] | (byte)(0x01));
+            v[0] = (byte)(v[0] | 0x01);
             CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0xF5, v[0] }, 2);   //IO4 OFF
 
             CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0xF4, 0x9F }, 2);   //Config IO8
@@ -1054,8 +1050,7 @@ namespace RTD2188_UPDATER
         private bool isOpen()
         {
             int isOpen = 0;
-            var ret = CP2112_DLL.HidSmbus_IsOpened(connectedDevice, ref isOpen);
-            return ret == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS && isOpen == 1;
+            return CP2112_DLL.HidSmbus_IsOpened(connectedDevice, ref isOpen) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS && isOpen == 1;
         }
         //--------------------------------------
         private void Form1_FormClosing(object sender, FormClosingEventArgs e)
@@ -1202,7 +1197,7 @@ namespace RTD2188_UPDATER
 
                 CP2112_DLL.HidSmbus_Close(connectedDevice);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Any exception here closes the form.
                 MessageBox.Show("Connecting fail, Exception!");
@@ -1231,9 +1226,7 @@ namespace RTD2188_UPDATER
             curProgPage = 0;
             percentPerPage = (UInt16)(totalProgPage / 100);
 
-            Byte[] arrBuf = new Byte[fileLen];
-
-            arrBuf = br.ReadBytes((int)fileLen);
+            Byte[] arrBuf = br.ReadBytes(fileLen);
             fs.Close();
             int offset = 0;
             //Start collect.
@@ -1308,7 +1301,7 @@ namespace RTD2188_UPDATER
               
                 if (opDlg.ShowDialog() == DialogResult.OK)
                 {
-                    using (Stream imageFsRead = (FileStream)opDlg.OpenFile())
+                    using (Stream imageFsRead = opDlg.OpenFile())
                     {
                         BinaryReader imageByteRead = new BinaryReader(imageFsRead);
 
@@ -1371,7 +1364,7 @@ namespace RTD2188_UPDATER
 
                 if (opDlg.ShowDialog() == DialogResult.OK)
                 {
-                    using (Stream imageFsRead = (FileStream)opDlg.OpenFile())
+                    using (Stream imageFsRead = opDlg.OpenFile())
                     {
                         BinaryReader imageByteRead = new BinaryReader(imageFsRead);
 
@@ -1473,7 +1466,7 @@ namespace RTD2188_UPDATER
                 Rtd2188Reset();
                 CP2112_DLL.HidSmbus_Close(connectedDevice);
 
-                Stream imageFsWirte = (FileStream)dg.OpenFile();
+                Stream imageFsWirte = dg.OpenFile();
                 BinaryWriter imageByteWrite = new BinaryWriter(imageFsWirte);
                 for (int i = 0; i < fileParts.Count; i++)
                 {

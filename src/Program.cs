@@ -61,7 +61,7 @@ namespace RTD2188_UPDATER
             // belongs to the launcher.
             var handle = GetForegroundWindow();
             // 아래와 같은 방식으로 ProcessID 를 가져온다. 
-            var threadId = GetWindowThreadProcessId(handle, out processID);
+            GetWindowThreadProcessId(handle, out processID);
             var foregroundProcess = Process.GetProcessById(processID);
             Int32 progState = PROG_ST_SUCCESS;
 

@@ -900,8 +900,7 @@ namespace RTD2188_UPDATER
             curProgPage = 0;
             percentPerPage = (UInt16)(totalProgPage / 100);
 
-            byte[] BinBuf = new byte[fileImageTotalSize];
-			BinBuf = binRead.ReadBytes(fileImageTotalSize);
+            byte[] BinBuf = binRead.ReadBytes(fileImageTotalSize);
             infileBuf.Close();
             int BinCnt = 0;
             FILEPARTINFO FilePartBuf = new FILEPARTINFO();
@@ -1018,7 +1017,7 @@ namespace RTD2188_UPDATER
                 }
                 // This is the offset of the last non-0xFF byte in the part, not a length. For
                 // example, a part whose last used byte is at 0x1233 gives 0x1233.
-                UInt32 writeByteBuf = (UInt32)(FileListBuf[i].PartEndAddress - FileListBuf[i].PartStartAddress);
+                UInt32 writeByteBuf = FileListBuf[i].PartEndAddress - FileListBuf[i].PartStartAddress;
                 if (!Rtd2188WriteBlockDateToFlash(FileListBuf[i].PartStartAddress , FileListBuf[i].PartData, writeByteBuf,FileListBuf[i].crc))
                 {
                     Console.WriteLine("<ERR> Program Bank={0}, WriteBytes={1:X} failed.", i, writeByteBuf);
@@ -1106,13 +1105,13 @@ namespace RTD2188_UPDATER
             // regVal holds the byte count from the last response, so a value of 1 means readBuf[0]
             // is valid.
             if (regVal == 1)
-                verBuf = (UInt16)((readBuf[0] << 8));
+                verBuf = (UInt16)(readBuf[0] << 8);
             CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0xf4, 0x07 }, 2);
             CP2112_DLL.HidSmbus_AddressReadRequest(connectedDevice, rtd2188_i2c, 1, 1, new byte[] { 0xf5 });
             CP2112_DLL.HidSmbus_ForceReadResponse(connectedDevice, 1);
             CP2112_DLL.HidSmbus_GetReadResponse(connectedDevice, ref statusVal, readBuf, 61, ref regVal);
             if (regVal == 1)
-                verBuf |= (UInt16)((readBuf[0]));
+                verBuf |= readBuf[0];
             CP2112_DLL.HidSmbus_AddressReadRequest(connectedDevice, rtd2188_i2c, 1, 1, new byte[] { 0xee });
             CP2112_DLL.HidSmbus_ForceReadResponse(connectedDevice, 1);
             CP2112_DLL.HidSmbus_GetReadResponse(connectedDevice, ref statusVal, readBuf, 61, ref regVal);

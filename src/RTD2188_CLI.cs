@@ -51,7 +51,6 @@ namespace RTD2188_UPDATER
         }
         void ShowHelp()
         {
-            System.Reflection.Assembly myAssembly = System.Reflection.Assembly.GetExecutingAssembly();
             string aName = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
             System.Console.WriteLine("{0} [-v] [-f1 FW1_IMAGE.BIN] [-f2 FW2_IMAGE.BIN] ", aName);
             System.Console.WriteLine("Tool Version: {0} ", GetAssemblyVer());
