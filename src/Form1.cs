@@ -690,11 +690,11 @@ namespace RTD2188_UPDATER
                         {
                             if (CP2112_DLL.HidSmbus_TransferStatusRequest(connectedDevice) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS) //start check transfer status
                             {
-                                byte bytesRead = 0;
+                                byte detailedStatus = 0;
                                 byte transferStatus = 0;
-                                ushort bytesRemaining = 0;
-                                ushort retryCount = 0;
-                                if (CP2112_DLL.HidSmbus_GetTransferStatusResponse(connectedDevice, ref  transferStatus, ref bytesRead, ref bytesRemaining, ref retryCount) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
+                                ushort numRetries = 0;
+                                ushort bytesRead = 0;
+                                if (CP2112_DLL.HidSmbus_GetTransferStatusResponse(connectedDevice, ref  transferStatus, ref detailedStatus, ref numRetries, ref bytesRead) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
                                 {
                                     if (transferStatus == CP2112_DLL.HID_SMBUS_S0.HID_SMBUS_S0_COMPLETE)
                                         break;
@@ -739,11 +739,11 @@ namespace RTD2188_UPDATER
                     {
                         if (CP2112_DLL.HidSmbus_TransferStatusRequest(connectedDevice) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS) //start check transfer status
                         {
-                            byte bytesRead = 0;
+                            byte detailedStatus = 0;
                             byte transferStatus = 0;
-                            ushort bytesRemaining = 0;
-                            ushort retryCount = 0;
-                            if (CP2112_DLL.HidSmbus_GetTransferStatusResponse(connectedDevice, ref  transferStatus, ref bytesRead, ref bytesRemaining, ref retryCount) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
+                            ushort numRetries = 0;
+                            ushort bytesRead = 0;
+                            if (CP2112_DLL.HidSmbus_GetTransferStatusResponse(connectedDevice, ref  transferStatus, ref detailedStatus, ref numRetries, ref bytesRead) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
                             {
                                 if (transferStatus == CP2112_DLL.HID_SMBUS_S0.HID_SMBUS_S0_COMPLETE)
                                     break;
@@ -812,12 +812,12 @@ namespace RTD2188_UPDATER
 
             byte hwCrc8;
 
-            UInt32 its = 0;
+            UInt32 dataCnt = 0;
             UInt32 end = start + numBytesToWrite;
             
             // The count is the last offset, so the page that holds it is counted too. A count
             // of 0x1FF gives 2 pages, and 0x100 gives 2 as well.
-            UInt16 progress = (UInt16)(numBytesToWrite / 256 + 1);
+            UInt16 stepCnt = (UInt16)(numBytesToWrite / 256 + 1);
 
             UInt16 prog;
 
@@ -831,7 +831,7 @@ namespace RTD2188_UPDATER
             CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0x65, startIS }, 2);
             CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0x66, startLS }, 2);
 
-            for (prog = 0; prog < progress; prog++)
+            for (prog = 0; prog < stepCnt; prog++)
             {
                 // Later pages are addressed by writing prog as the middle address byte. The low
                 // byte stays as it was set for page 0, so pages line up only when start has its
@@ -867,13 +867,13 @@ namespace RTD2188_UPDATER
 
                 int i, k = 0;
                 // Every page sends a full 256 bytes from data whatever the count, so data must
-                // hold at least progress x 256 bytes. A 65536-byte PartData always does. 256 = 4 x
+                // hold at least stepCnt x 256 bytes. A 65536-byte PartData always does. 256 = 4 x
                 // 60 + 16, so each page ends with a 17-byte request.
                 for (i = 0; i < 256; i++)
                 {
-                    i2c_buff[k + 1] = data[its];
+                    i2c_buff[k + 1] = data[dataCnt];
                     k++;
-                    its++;
+                    dataCnt++;
                     if (k == 60)
                     {
                         k = 0;
@@ -885,11 +885,11 @@ namespace RTD2188_UPDATER
                             {
                                 if (CP2112_DLL.HidSmbus_TransferStatusRequest(connectedDevice) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS) //start check transfer status
                                 {
-                                    byte bytesRead = 0;
+                                    byte detailedStatus = 0;
                                     byte transferStatus = 0;
-                                    ushort bytesRemaining = 0;
-                                    ushort retryCount = 0;
-                                    if (CP2112_DLL.HidSmbus_GetTransferStatusResponse(connectedDevice, ref transferStatus, ref bytesRead, ref bytesRemaining, ref retryCount) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
+                                    ushort numRetries = 0;
+                                    ushort bytesRead = 0;
+                                    if (CP2112_DLL.HidSmbus_GetTransferStatusResponse(connectedDevice, ref transferStatus, ref detailedStatus, ref numRetries, ref bytesRead) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
                                     {
                                         if (transferStatus == CP2112_DLL.HID_SMBUS_S0.HID_SMBUS_S0_COMPLETE)
                                             break;
@@ -936,11 +936,11 @@ namespace RTD2188_UPDATER
                         {
                             if (CP2112_DLL.HidSmbus_TransferStatusRequest(connectedDevice) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS) //start check transfer status
                             {
-                                byte bytesRead = 0;
+                                byte detailedStatus = 0;
                                 byte transferStatus = 0;
-                                ushort bytesRemaining = 0;
-                                ushort retryCount = 0;
-                                if (CP2112_DLL.HidSmbus_GetTransferStatusResponse(connectedDevice, ref  transferStatus, ref bytesRead, ref bytesRemaining, ref retryCount) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
+                                ushort numRetries = 0;
+                                ushort bytesRead = 0;
+                                if (CP2112_DLL.HidSmbus_GetTransferStatusResponse(connectedDevice, ref  transferStatus, ref detailedStatus, ref numRetries, ref bytesRead) == _USBXPRESS_RESULT.USB_XPRESS_SUCCESS)
                                 {
                                     if (transferStatus == CP2112_DLL.HID_SMBUS_S0.HID_SMBUS_S0_COMPLETE)
                                         break;
@@ -1028,10 +1028,10 @@ namespace RTD2188_UPDATER
                         break;
                     for (int i = 0; i < read; i++)
                     {
-                        int dix = bytes_read + i;
-                        if (0 <= dix && dix < bytes2read) //Index validate .
+                        int idx = bytes_read + i;
+                        if (0 <= idx && idx < bytes2read) //Index validate .
                         {
-                            data[dix] = buff[i];
+                            data[idx] = buff[i];
                         }
                     }
                     bytes_read += read;
@@ -1466,8 +1466,8 @@ namespace RTD2188_UPDATER
                 Rtd2188Reset();
                 CP2112_DLL.HidSmbus_Close(connectedDevice);
 
-                Stream imageFsWirte = dg.OpenFile();
-                BinaryWriter imageByteWrite = new BinaryWriter(imageFsWirte);
+                Stream imageFsWrite = dg.OpenFile();
+                BinaryWriter imageByteWrite = new BinaryWriter(imageFsWrite);
                 for (int i = 0; i < fileParts.Count; i++)
                 {
                     for(int j =0;j < 512;j++)
@@ -1475,7 +1475,7 @@ namespace RTD2188_UPDATER
                         imageByteWrite.Write(fileParts[i].PartData[j]);
                     }
                 }
-                imageFsWirte.Close();
+                imageFsWrite.Close();
             }
         }
 

@@ -1073,7 +1073,7 @@ namespace RTD2188_UPDATER
         {
             UInt16 verBuf = 0;
             int ret = 0;
-            byte regVal = 0;
+            byte bytesRead = 0;
             byte statusVal = 0;
             byte[] readBuf = new byte[61];
 
@@ -1091,30 +1091,30 @@ namespace RTD2188_UPDATER
             CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0x6f, 0x81 }, 2);
             CP2112_DLL.HidSmbus_AddressReadRequest(connectedDevice, rtd2188_i2c, 1, 1, new byte[] { 0x6f });
             CP2112_DLL.HidSmbus_ForceReadResponse(connectedDevice, 1);
-            CP2112_DLL.HidSmbus_GetReadResponse(connectedDevice, ref statusVal, readBuf, 61, ref regVal);
+            CP2112_DLL.HidSmbus_GetReadResponse(connectedDevice, ref statusVal, readBuf, 61, ref bytesRead);
             CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0xf4, 0x9f }, 2);
             CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0xf5, 0x00 }, 2);
             CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0xf4, 0x03 }, 2);
             CP2112_DLL.HidSmbus_AddressReadRequest(connectedDevice, rtd2188_i2c, 1, 1, new byte[] { 0xf5 });
             CP2112_DLL.HidSmbus_ForceReadResponse(connectedDevice, 1);
-            CP2112_DLL.HidSmbus_GetReadResponse(connectedDevice, ref statusVal, readBuf, 61, ref regVal);
+            CP2112_DLL.HidSmbus_GetReadResponse(connectedDevice, ref statusVal, readBuf, 61, ref bytesRead);
             CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0xf4, 0x04 }, 2);
             CP2112_DLL.HidSmbus_AddressReadRequest(connectedDevice, rtd2188_i2c, 1, 1, new byte[] { 0xf5 });
             CP2112_DLL.HidSmbus_ForceReadResponse(connectedDevice, 1);
-            CP2112_DLL.HidSmbus_GetReadResponse(connectedDevice, ref statusVal, readBuf, 61, ref regVal);
-            // regVal holds the byte count from the last response, so a value of 1 means readBuf[0]
-            // is valid.
-            if (regVal == 1)
+            CP2112_DLL.HidSmbus_GetReadResponse(connectedDevice, ref statusVal, readBuf, 61, ref bytesRead);
+            // bytesRead is the byte count of the last response, so a value of 1 means readBuf[0] is
+            // valid.
+            if (bytesRead == 1)
                 verBuf = (UInt16)(readBuf[0] << 8);
             CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0xf4, 0x07 }, 2);
             CP2112_DLL.HidSmbus_AddressReadRequest(connectedDevice, rtd2188_i2c, 1, 1, new byte[] { 0xf5 });
             CP2112_DLL.HidSmbus_ForceReadResponse(connectedDevice, 1);
-            CP2112_DLL.HidSmbus_GetReadResponse(connectedDevice, ref statusVal, readBuf, 61, ref regVal);
-            if (regVal == 1)
+            CP2112_DLL.HidSmbus_GetReadResponse(connectedDevice, ref statusVal, readBuf, 61, ref bytesRead);
+            if (bytesRead == 1)
                 verBuf |= readBuf[0];
             CP2112_DLL.HidSmbus_AddressReadRequest(connectedDevice, rtd2188_i2c, 1, 1, new byte[] { 0xee });
             CP2112_DLL.HidSmbus_ForceReadResponse(connectedDevice, 1);
-            CP2112_DLL.HidSmbus_GetReadResponse(connectedDevice, ref statusVal, readBuf, 61, ref regVal);
+            CP2112_DLL.HidSmbus_GetReadResponse(connectedDevice, ref statusVal, readBuf, 61, ref bytesRead);
             CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0xee, 0x46 }, 2);
             CP2112_DLL.HidSmbus_WriteRequest(connectedDevice, rtd2188_i2c, new byte[] { 0xee, 0x46 }, 2);
             // Hex formatting drops leading zeros: version 0x0123 becomes "123".

@@ -79,8 +79,8 @@ namespace RTD2188_UPDATER
             }
             // The version is two bytes read big-endian and printed in hex. For example, bytes 0x01
             // and 0x23 give 0x0123, printed as "123".
-            int major = img[OFFSET + 5] << 8 | img[OFFSET + 6];
-            System.Console.WriteLine("<Ver> {0}", major.ToString("x"));
+            int version = img[OFFSET + 5] << 8 | img[OFFSET + 6];
+            System.Console.WriteLine("<Ver> {0}", version.ToString("x"));
 
             return true;
         }
