@@ -1146,7 +1146,7 @@ namespace RTD2188_UPDATER
                 CP2112_DLL.HidSmbus_ForceReadResponse(connectedDevice, 0x01);
                 CP2112_DLL.HidSmbus_GetReadResponse(connectedDevice, ref rsp, buff, 61, ref bytesRead);
                 if (bytesRead == 1)
-                    version |= (ushort)buff[0];
+                    version |= buff[0];
 
                 CP2112_DLL.HidSmbus_AddressReadRequest(connectedDevice, rtd2188_i2c, 0x01, 0x01, new byte[] { 0xEE });
                 CP2112_DLL.HidSmbus_ForceReadResponse(connectedDevice, 0x01);
@@ -1185,7 +1185,7 @@ namespace RTD2188_UPDATER
                 CP2112_DLL.HidSmbus_ForceReadResponse(connectedDevice, 0x01);
                 CP2112_DLL.HidSmbus_GetReadResponse(connectedDevice, ref rsp, buff, 61, ref bytesRead);
                 if (bytesRead == 1)
-                    version |= (ushort)buff[0];
+                    version |= buff[0];
 
                 CP2112_DLL.HidSmbus_AddressReadRequest(connectedDevice, rtd2188_i2c, 0x01, 0x01, new byte[] { 0xEE });
                 CP2112_DLL.HidSmbus_ForceReadResponse(connectedDevice, 0x01);
